@@ -7,6 +7,7 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using GTA.UI;
+using UI = GTA.UI;
 
 public class VehicleRental : Script
 {
