@@ -39,6 +39,14 @@ public class VehicleRentalTests
         return script;
     }
 
+    // Lets the driver walk to the car (2 s at most) and set off on the next tick.
+    private static VehicleRental Drive(VehicleRental script)
+    {
+        World.Step(2);
+        script.RaiseTick();
+        return script;
+    }
+
     private static List<RentalData> Rentals(VehicleRental script) =>
         (List<RentalData>)typeof(VehicleRental).GetField("activeRentals", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(script);
 
@@ -52,7 +60,7 @@ public class VehicleRentalTests
             string.Join("|", File.ReadAllLines(Ini)));
 
         File.WriteAllText(Ini, "[Keys]\nStartRental = o\nAcceptRental = P\n# MinPay = 1\n[Settings]\nMinPay = 50\nMaxPay = 50\nDriverSpeed = 5\n");
-        Start(Keys.O, Keys.P);
+        Drive(Start(Keys.O, Keys.P));
         Assert.Equal(50, Game.Player.Money);
         World.Step(2);
         Assert.Equal(20f, car.Position.X);
@@ -84,7 +92,7 @@ public class VehicleRentalTests
     [Fact]
     public void Accept_PaysTheDriverTakesTheCarAndTheRentalIsSaved()
     {
-        var rental = Assert.Single(Rentals(Start(Keys.L, Keys.Y)));
+        var rental = Assert.Single(Rentals(Drive(Start(Keys.L, Keys.Y))));
         Assert.InRange(Game.Player.Money, 30, 100);
         Assert.Same(car, rental.Driver.CurrentVehicle);
         Assert.True(car.IsPersistent);
@@ -109,13 +117,12 @@ public class VehicleRentalTests
         Assert.False(rental.Driver.Exists());
         Assert.False(rental.Blip.Exists());
         Assert.Equal(Removed, Notification.Shown.Last());
-        Assert.Empty(Saved());
-    }
+        Assert.Empty(Saved());    }
 
     [Fact]
     public void TimeUp_DriverBringsTheCarBackToItsStart()
     {
-        var script = Start(Keys.L, Keys.Y);
+        var script = Drive(Start(Keys.L, Keys.Y));
         var rental = Rentals(script)[0];
         World.Step(10);
         script.RaiseTick();
@@ -140,13 +147,13 @@ public class VehicleRentalTests
     [Fact]
     public void ForceReturn_BringsEveryRentedCarBack()
     {
-        var script = Start(Keys.L, Keys.Y);
+        var script = Drive(Start(Keys.L, Keys.Y));
         var second = Car(new Vector3(500, 0, 0));
-        Press(script, Keys.L, Keys.Y);
+        Drive(Press(script, Keys.L, Keys.Y));
         World.Step(5);
         Press(script, Keys.K);
         Assert.Equal("~g~Retour forcé activé !", Notification.Shown.Last());
-        World.Step(5);
+        World.Step(7);
         script.RaiseTick();
         Assert.Equal(2, Notification.Shown.Count(m => m == Returned));
         Assert.Equal(10f, car.Position.X);

@@ -35,7 +35,7 @@ namespace GTA
     {
         public int Handle;
         public Vector3 Position;
-        public bool IsPersistent, IsMissionEntity;
+        public bool IsPersistent, IsMissionEntity, IsDead;
         public Blip AttachedBlip; // host side
         public bool Exists() => FromHandle(Handle) == this;
         public void Delete() => World.Entities.Remove(Handle);
@@ -51,6 +51,7 @@ namespace GTA
         public bool BlockPermanentEvents, AlwaysKeepTask;
         public float DriveSpeed; // host side: the driving task given by Function.Call
         public Vector3? DriveTarget;
+        public Vehicle EnteringVehicle; // host side: the enter task, done once the ped has walked to the vehicle
         public Tasks Task => new Tasks(this);
     }
 
@@ -58,7 +59,7 @@ namespace GTA
     {
         private readonly Ped ped;
         public Tasks(Ped ped) { this.ped = ped; }
-        public void EnterVehicle(Vehicle vehicle, VehicleSeat seat) => ped.CurrentVehicle = vehicle;
+        public void EnterVehicle(Vehicle vehicle, VehicleSeat seat) => ped.EnteringVehicle = vehicle;
     }
 
     public enum VehicleSeat { Driver = -1 }
@@ -96,17 +97,31 @@ namespace GTA
             return entity;
         }
 
-        // host side: each driving ped moves its vehicle, wandering along X or straight to its target.
+        // host side: each ped entering a vehicle walks to it at 1.5 m/s and gets in;
+        // each driving ped moves its vehicle, wandering along X or straight to its target.
         public static void Step(float seconds)
         {
+            foreach (var ped in Entities.Values.OfType<Ped>().Where(p => p.EnteringVehicle != null))
+            {
+                ped.Position = Toward(ped.Position, ped.EnteringVehicle.Position, 1.5f * seconds);
+                if (ped.Position.DistanceTo(ped.EnteringVehicle.Position) == 0)
+                {
+                    ped.CurrentVehicle = ped.EnteringVehicle;
+                    ped.EnteringVehicle = null;
+                }
+            }
             foreach (var ped in Entities.Values.OfType<Ped>().Where(p => p.DriveSpeed > 0 && p.CurrentVehicle != null))
             {
                 var p = ped.CurrentVehicle.Position;
                 var d = ped.DriveSpeed * seconds;
-                var t = ped.DriveTarget ?? new Vector3(p.X + d, p.Y, p.Z);
-                var f = System.Math.Min(1, d / System.Math.Max(p.DistanceTo(t), d));
-                ped.CurrentVehicle.Position = new Vector3(p.X + (t.X - p.X) * f, p.Y + (t.Y - p.Y) * f, p.Z + (t.Z - p.Z) * f);
+                ped.CurrentVehicle.Position = Toward(p, ped.DriveTarget ?? new Vector3(p.X + d, p.Y, p.Z), d);
             }
+        }
+
+        private static Vector3 Toward(Vector3 p, Vector3 t, float d)
+        {
+            var f = System.Math.Min(1, d / System.Math.Max(p.DistanceTo(t), d));
+            return new Vector3(p.X + (t.X - p.X) * f, p.Y + (t.Y - p.Y) * f, p.Z + (t.Z - p.Z) * f);
         }
     }
 }
@@ -147,6 +162,7 @@ namespace GTA.Native
                 return;
             }
             var ped = (Ped)Entity.FromHandle((int)args[0]);
+            ped.EnteringVehicle = null; // a new task replaces the enter task
             var wander = hash == Hash.TASK_VEHICLE_DRIVE_WANDER;
             ped.DriveSpeed = (float)args[wander ? 2 : 5];
             ped.DriveTarget = wander ? (Vector3?)null : new Vector3((float)args[2], (float)args[3], (float)args[4]);
