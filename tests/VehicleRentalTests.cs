@@ -92,7 +92,9 @@ public class VehicleRentalTests
     [Fact]
     public void Accept_PaysTheDriverTakesTheCarAndTheRentalIsSaved()
     {
-        var rental = Assert.Single(Rentals(Drive(Start(Keys.L, Keys.Y))));
+        var script = Start(Keys.L, Keys.Y);
+        script.RaiseTick(); // while the driver walks to the car
+        var rental = Assert.Single(Rentals(Drive(script)));
         Assert.InRange(Game.Player.Money, 30, 100);
         Assert.Same(car, rental.Driver.CurrentVehicle);
         Assert.True(car.IsPersistent);
@@ -109,7 +111,7 @@ public class VehicleRentalTests
     }
 
     [Fact]
-    public void StartRentalInARentedCar_EndsItsRental()
+    public void Rental_EndsOnStartKeyInTheCar_OrWhenItsDriverIsKilled()
     {
         var script = Start(Keys.L, Keys.Y);
         var rental = Rentals(script)[0];
@@ -117,7 +119,15 @@ public class VehicleRentalTests
         Assert.False(rental.Driver.Exists());
         Assert.False(rental.Blip.Exists());
         Assert.Equal(Removed, Notification.Shown.Last());
-        Assert.Empty(Saved());    }
+        Assert.Empty(Saved());
+
+        Car(new Vector3(500, 0, 0));
+        rental = Rentals(Drive(Press(script, Keys.L, Keys.Y)))[0];
+        rental.Driver.IsDead = true;
+        script.RaiseTick();
+        Assert.False(rental.Blip.Exists());
+        Assert.Empty(Saved());
+    }
 
     [Fact]
     public void TimeUp_DriverBringsTheCarBackToItsStart()

@@ -170,6 +170,7 @@ public class VehicleRental : Script
         // Je s'assure enfin qu'il soit bien dans le véhicule avant de démarrer la balade
         if (data.Driver.CurrentVehicle == data.Vehicle)
         {
+            data.IsCruising = true;
             Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER,
                 data.Driver.Handle,
                 data.Vehicle.Handle,
@@ -189,17 +190,21 @@ public class VehicleRental : Script
                 StartReturn(rental);
             }
 
-            if (rental.Driver != null && rental.Driver.Exists() && rental.Vehicle != null && rental.Vehicle.Exists())
+            if (rental.Driver != null && rental.Driver.Exists() && !rental.Driver.IsDead && rental.Vehicle != null && rental.Vehicle.Exists() && !rental.Vehicle.IsDead)
             {
                 if (!rental.IsReturning)
                 {
-                    // On maintient le conducteur en mode balade "wander"
-                    Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER,
-                        rental.Driver.Handle,
-                        rental.Vehicle.Handle,
-                        driverSpeed,
-                        786603
-                    );
+                    // On lance le conducteur en mode balade "wander" une seule fois, quand il est monté
+                    if (!rental.IsCruising && rental.Driver.CurrentVehicle == rental.Vehicle)
+                    {
+                        rental.IsCruising = true;
+                        Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER,
+                            rental.Driver.Handle,
+                            rental.Vehicle.Handle,
+                            driverSpeed,
+                            786603
+                        );
+                    }
                 }
                 else
                 {
@@ -218,6 +223,13 @@ public class VehicleRental : Script
                         toRemove.Add(rental);
                     }
                 }
+            }
+            else
+            {
+                // Conducteur ou véhicule disparu : la location prend fin
+                if (rental.Blip != null && rental.Blip.Exists())
+                    rental.Blip.Delete();
+                toRemove.Add(rental);
             }
         }
         foreach (var r in toRemove) activeRentals.Remove(r);
@@ -341,6 +353,9 @@ public class RentalData
 
     [JsonIgnore]
     public bool IsReturning = false;
+
+    [JsonIgnore]
+    public bool IsCruising = false;
 
     public RentalData(int vehicleHandle, int pay, DateTime endTime, SerializableVector3 startPos)
     {
