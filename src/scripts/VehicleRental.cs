@@ -196,15 +196,7 @@ public class VehicleRental : Script
                 {
                     // On lance le conducteur en mode balade "wander" une seule fois, quand il est monté
                     if (!rental.IsCruising && rental.Driver.CurrentVehicle == rental.Vehicle)
-                    {
-                        rental.IsCruising = true;
-                        Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER,
-                            rental.Driver.Handle,
-                            rental.Vehicle.Handle,
-                            driverSpeed,
-                            786603
-                        );
-                    }
+                        MakeDriverCruise(rental);
                 }
                 else
                 {
