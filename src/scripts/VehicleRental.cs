@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using GTA;
 using GTA.Math;
 using GTA.Native;
-using GTA.UI;
 using UI = GTA.UI;
 
 public class VehicleRental : Script
